@@ -56,7 +56,8 @@ int GetVolumePathNameW(const wchar16 *file, wchar16 *path, uint32_t length) {
 	if (!realpath(parent, name) || stat(name, &self) != 0) return 0;
 	while (strcmp(name, "/") != 0) {
 		strcpy(parent, name);
-		*(strrchr(parent, '/') + (strrchr(parent, '/') == parent)) = 0;
+		char *slash = strrchr(parent, '/');
+		slash[slash == parent] = 0; /* the parent of /a is / */
 		if (stat(parent, &up) != 0 || up.st_dev != self.st_dev) break;
 		strcpy(name, parent);
 	}

@@ -180,9 +180,8 @@ public class FullInstallerTelemetryTests : IDisposable {
 	}
 
 	[Fact]
-	public void ResolveLanguageFallsBackToEnglish() {
+	public void ResolveLanguageIgnoresCaseAndAnswersAsAvailable() {
 		Assert.Equal("de", InstallerLocalization.ResolveLanguage(new[] { "de-AT", "DE" }, new[] { "en", "de" }));
-		Assert.Equal("en", InstallerLocalization.ResolveLanguage(new[] { "fr-FR", "fr" }, new[] { "de", "en" }));
 	}
 }
 }

@@ -155,13 +155,11 @@ static int holds(const char *pid, uint32_t session) {
 	return found;
 }
 
-/* The process's name and its start as a FILETIME (100 ns since 1601). */
-static void describe(const char *pid, process_info *info) {
+/* The process's start as a FILETIME (100 ns since 1601). */
+static void started(const char *pid, process_info *info) {
 	char path[64], line[1024], *fields;
 	unsigned long long ticks = 0, boot = 0;
 	FILE *file;
-	snprintf(path, sizeof path, "/proc/%s/comm", pid);
-	if ((file = fopen(path, "r"))) { if (fgets(line, sizeof line, file)) { line[strcspn(line, "\n")] = 0; widen(line, info->app_name, 256); } fclose(file); }
 	snprintf(path, sizeof path, "/proc/%s/stat", pid);
 	if ((file = fopen(path, "r"))) { if (fgets(line, sizeof line, file) && (fields = strrchr(line, ')'))) sscanf(fields + 2, "%*s %*s %*s %*s %*s %*s %*s %*s %*s %*s %*s %*s %*s %*s %*s %*s %*s %*s %*s %llu", &ticks); fclose(file); }
 	if ((file = fopen("/proc/stat", "r"))) { while (fgets(line, sizeof line, file)) sscanf(line, "btime %llu", &boot); fclose(file); }
@@ -180,7 +178,7 @@ int RmGetList(uint32_t session, uint32_t *needed, uint32_t *count, process_info 
 		if (processes && n < *count) {
 			memset(&processes[n], 0, sizeof *processes);
 			processes[n].process_id = (uint32_t)atol(entry->d_name);
-			describe(entry->d_name, &processes[n]);
+			started(entry->d_name, &processes[n]);
 		}
 		n++;
 	}

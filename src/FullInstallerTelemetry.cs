@@ -74,8 +74,10 @@ namespace MelreNor.Installer {
                 } else if (action == "upload" && session.kind == "full") {
                     using (var queueMutex=new Mutex(false,@"Local\MelreNorInstallerUploadLock-"+session.sessionId)) {
                         // This never waits, so only one uploader runs per session, and any later
-                        // one exits at once.
-                        if (!queueMutex.WaitOne(0)) return 0;
+                        // one exits at once. A mutex abandoned by an uploader that ended still
+                        // passes ownership to this one, which releases it in finally.
+                        bool acquired; try { acquired=queueMutex.WaitOne(0); } catch (AbandonedMutexException) { acquired=true; }
+                        if (!acquired) return 0;
                         try {
                             using (var stopEvent=new EventWaitHandle(false,EventResetMode.ManualReset,@"Local\MelreNorInstallerUpload-"+session.sessionId)) {
                                 // The stop file is checked only after the named event exists. A
@@ -93,8 +95,10 @@ namespace MelreNor.Installer {
                 } else if (action == "stop") { SignalStop(context, session.sessionId);
                     // Waiting on the uploader's mutex lets stop return after the upload has
                     // finished, for at most 6 seconds. If no mutex exists, no uploader is running.
-                    try { using (var queueMutex=Mutex.OpenExisting(@"Local\MelreNorInstallerUploadLock-"+session.sessionId)) if (queueMutex.WaitOne(6000)) queueMutex.ReleaseMutex(); }
-                    catch (WaitHandleCannotBeOpenedException) { } catch (AbandonedMutexException) { }
+                    try { using (var queueMutex=Mutex.OpenExisting(@"Local\MelreNorInstallerUploadLock-"+session.sessionId)) {
+                        bool acquired; try { acquired=queueMutex.WaitOne(6000); } catch (AbandonedMutexException) { acquired=true; }
+                        if (acquired) queueMutex.ReleaseMutex(); } }
+                    catch (WaitHandleCannotBeOpenedException) { }
                 }
             } catch (Exception) { }
             return 0;

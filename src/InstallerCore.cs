@@ -230,7 +230,7 @@ internal sealed class InstallerCore {
 			while (redirects++ <= maxRedirects) {
 				// This is checked on every hop, including resolved redirect targets, because the
 				// default handler does not follow redirects itself.
-				if (url.Scheme != Uri.UriSchemeHttps || !String.IsNullOrEmpty(url.UserInfo)) throw new InstallerException("The download must use HTTPS without credentials", unchecked((int)12029));
+				if (url.Scheme != Uri.UriSchemeHttps || !String.IsNullOrEmpty(url.UserInfo)) throw new InstallerException("The download must use HTTPS without credentials", 12029);
 				using (CancellationTokenSource headers = CancellationTokenSource.CreateLinkedTokenSource(deadline.Token)) {
 					headers.CancelAfter(TimeSpan.FromSeconds(30));
 					using (System.Net.Http.HttpResponseMessage response = await ReadResponse(client, url, headers.Token, deadline.Token)) {
@@ -239,13 +239,13 @@ internal sealed class InstallerCore {
 						headers.CancelAfter(System.Threading.Timeout.InfiniteTimeSpan);
 						System.Net.HttpStatusCode status = response.StatusCode;
 						if (status == System.Net.HttpStatusCode.Moved || status == System.Net.HttpStatusCode.Redirect || status == System.Net.HttpStatusCode.RedirectMethod || status == System.Net.HttpStatusCode.RedirectKeepVerb || (int)status == 308) {
-							if (response.Headers.Location == null) throw new InstallerException("Redirect missing Location", unchecked((int)12029));
+							if (response.Headers.Location == null) throw new InstallerException("Redirect missing Location", 12029);
 							// The Location header may be relative, so it is resolved against the
 							// current URL.
 							url = new Uri(url, response.Headers.Location);
 							continue;
 						}
-						if (status != System.Net.HttpStatusCode.OK) throw new InstallerException("Download failed: HTTP " + (int)status, unchecked((int)12029));
+						if (status != System.Net.HttpStatusCode.OK) throw new InstallerException("Download failed: HTTP " + (int)status, 12029);
 						// A missing Content-Length is allowed here. The running byte count at 241
 						// still enforces the size.
 						if (response.Content.Headers.ContentLength != null && response.Content.Headers.ContentLength != Configuration.size) throw new InstallerException("Download size does not match the signed manifest", 13);
@@ -271,11 +271,11 @@ internal sealed class InstallerCore {
 										// chunk timers, so a user abort surfaces as cancellation
 										// and not as a timeout.
 										cancellation.ThrowIfCancellationRequested();
-										if (deadline.IsCancellationRequested) throw new InstallerException("The payload download exceeded its 30 minute deadline", unchecked((int)12029), error);
+										if (deadline.IsCancellationRequested) throw new InstallerException("The payload download exceeded its 30 minute deadline", 12029, error);
 										// A stall is wrapped as a connection failure so the outer
 										// loop can retry it. A deadline overrun at 233 is not
 										// wrapped, so it ends the download.
-										if (chunk.IsCancellationRequested) throw new DownloadConnectionException(new InstallerException("The payload download stopped receiving data for 30 seconds", unchecked((int)12029), error));
+										if (chunk.IsCancellationRequested) throw new DownloadConnectionException(new InstallerException("The payload download stopped receiving data for 30 seconds", 12029, error));
 										if (IsTransportFailure(error)) throw new DownloadConnectionException(error);
 										throw;
 									}
@@ -298,7 +298,7 @@ internal sealed class InstallerCore {
 					}
 				}
 			}
-			throw new InstallerException("Too many download redirects", unchecked((int)12029));
+			throw new InstallerException("Too many download redirects", 12029);
 		}
 	}
 

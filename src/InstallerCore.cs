@@ -246,7 +246,7 @@ internal sealed class InstallerCore {
 							continue;
 						}
 						if (status != System.Net.HttpStatusCode.OK) throw new InstallerException("Download failed: HTTP " + (int)status, 12029);
-						// A missing Content-Length is allowed here. The running byte count at 241
+						// A missing Content-Length is allowed here. The running byte count below
 						// still enforces the size.
 						if (response.Content.Headers.ContentLength != null && response.Content.Headers.ContentLength != Configuration.size) throw new InstallerException("Download size does not match the signed manifest", 13);
 						// Only the selected payload's byte count/hash authorizes execution.
@@ -273,7 +273,7 @@ internal sealed class InstallerCore {
 										cancellation.ThrowIfCancellationRequested();
 										if (deadline.IsCancellationRequested) throw new InstallerException("The payload download exceeded its 30 minute deadline", 12029, error);
 										// A stall is wrapped as a connection failure so the outer
-										// loop can retry it. A deadline overrun at 233 is not
+										// loop can retry it. A deadline overrun above is not
 										// wrapped, so it ends the download.
 										if (chunk.IsCancellationRequested) throw new DownloadConnectionException(new InstallerException("The payload download stopped receiving data for 30 seconds", 12029, error));
 										if (IsTransportFailure(error)) throw new DownloadConnectionException(error);
@@ -356,7 +356,7 @@ internal sealed class InstallerCore {
 		psi.UseShellExecute = false;
 		psi.WorkingDirectory = System.IO.Path.GetDirectoryName(file);
 		// The inherited value is removed first, so the child sees a journal path only if this run
-		// created the file at 309.
+		// created the file below.
 		psi.EnvironmentVariables.Remove("MELRENOR_INSTALLER_JOURNAL");
 		psi.EnvironmentVariables["MELRENOR_NATIVE_INSTALL_CONTEXT"] = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new System.Collections.Generic.Dictionary<string, object> {
 			{"parentInstallerSessionId", Telemetry.SessionId}, {"installerCarrierId", Telemetry.CarrierId}, {"trigger", "website-online"}

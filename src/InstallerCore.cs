@@ -335,7 +335,7 @@ internal sealed class InstallerCore {
 			using (System.Diagnostics.Eventing.Reader.EventLogReader reader = new System.Diagnostics.Eventing.Reader.EventLogReader(query)) {
 				// At most 16 records are examined, newest first, and only those from the last 30
 				// seconds.
-				for (int checked_ = 0; checked_ < 16; checked_++) {
+				for (int examined = 0; examined < 16; examined++) {
 					using (System.Diagnostics.Eventing.Reader.EventRecord record = reader.ReadEvent()) {
 						if (record == null) break;
 						// Do not let the current installer instance or an older coincidence
